@@ -76,7 +76,8 @@ namespace ChaosPolymorph
         public static ConfigEntry<float> MaskTopperSize, MaskGlow;
         public static ConfigEntry<bool> MaskLight;
         /// <summary>
-        /// ModelRotation and ModelOffset hold "x,y,z" text; no code here parses them.
+        /// ModelRotation and ModelOffset hold "x,y,z" text, which StaffModel parses with the invariant
+        /// culture.
         /// </summary>
         public static ConfigEntry<string> ModelFile, ModelRotation, ModelOffset;
         public static ConfigEntry<float> ModelScale, ModelTwist, GlowStrength, IconLean, IconShaftShown, IconSpin;
@@ -610,4 +611,13 @@ namespace ChaosPolymorph
             return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f);
         }
     }
+
+    /// <summary>How a cast's eitr cost is worked out: a share of max eitr, or a fixed amount.</summary>
+    internal enum EitrCostMode { PercentOfMax, Flat }
+
+    /// <summary>
+    /// How health carries between bodies (see the HealthModel setting). Pool comes first, since
+    /// Polymorph takes default(HealthCarryMode) for the Pool carry.
+    /// </summary>
+    internal enum HealthCarryMode { Pool, Borrowed, Percent }
 }

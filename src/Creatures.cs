@@ -397,6 +397,31 @@ namespace ChaosPolymorph
             return true;
         }
 
+        /// <summary>
+        /// The Masquerade check, by its own settings: a boss only when MaskAllowBosses, a flyer
+        /// refused when MaskExcludeFlyers, and no height cap, because the disguise shrinks a big
+        /// body instead. The viking's own shape is accepted here; both cast paths refuse it
+        /// themselves.
+        /// </summary>
+        public static bool IsMaskFormEligible(string prefab, out string reason)
+        {
+            reason = null;
+            if (prefab == MaskStaff.VikingForm) return true;
+            CreatureInfo info = CreatureCatalog.Get(prefab);
+            if (info == null) { reason = "unknown creature"; return false; }
+            GameObject go = info.Prefab;
+            Character ch = info.Char;
+            if (ch.m_boss && !Cfg.MaskAllowBosses.Value) { reason = "boss"; return false; }
+            if (ch.m_faction == Character.Faction.Players) { reason = "summon"; return false; }
+            if (go.GetComponent<Growup>() != null) { reason = "baby"; return false; }
+            if (go.GetComponent<CharacterTimedDestruction>() != null) { reason = "summon"; return false; }
+            if (ch.m_flying && Cfg.MaskExcludeFlyers.Value) { reason = "flyer"; return false; }
+            if (IsWaterOnly(go)) { reason = "water creature"; return false; }
+            if (go.GetComponentInChildren<Animator>(true) == null) { reason = "no visual"; return false; }
+            if (Cfg.IsMaskExcluded(info.Name)) { reason = "excluded in config"; return false; }
+            return true;
+        }
+
         public static bool IsFormEligible(GameObject go, Character ch, out string reason)
         {
             reason = null;

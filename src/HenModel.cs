@@ -544,7 +544,7 @@ namespace ChaosPolymorph
         /// vertex. 'axis' and 'headPositive' pick which side of which coordinate survives:
         /// the side away from the head. Triangles are copied per sub-mesh.
         /// </summary>
-        private static Mesh TrimMesh(Mesh src, int axis, float cut, bool headPositive)
+        internal static Mesh TrimMesh(Mesh src, int axis, float cut, bool headPositive)
         {
             Vector3[] v = src.vertices;
             Vector3[] n = src.normals;

@@ -70,19 +70,38 @@ namespace ChaosPolymorph
             shared.m_damages = default(HitData.DamageTypes);
             shared.m_damagesPerLevel = default(HitData.DamageTypes);
 
+            MakeQuietCast(shared, Cfg.HenCastFrom.Value, baseStaff, "Hen staff");
+            try
+            {
+                // A failed model load is logged and the staff is still registered with the base
+                // staff's look.
+                HenModel.Apply(ci.ItemPrefab, shared, StaffStyle.Ember);
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning($"Ember topper failed, using the plain base staff look: {e}");
+            }
+            ItemManager.Instance.AddItem(ci);
+            Plugin.Log.LogInfo($"Registered StaffEmberHen (cloned from {baseStaff}).");
+        }
+
+        ///Gives the staff another staff's cast (a clone of its attack, logged under the label) and strips
+        ///everything the attack would spawn or hit on its own, so the staff only casts.
+        public static void MakeQuietCast(ItemDrop.ItemData.SharedData shared, string castFrom, string baseStaff, string label)
+        {
             //Cast animation source: donated attack block, so the upper body plays the chosen staff's cast. A clone
             //is used so the donor's attack instance is not shared.
-            GameObject castPrefab = PrefabManager.Instance.GetPrefab(Cfg.HenCastFrom.Value);
+            GameObject castPrefab = PrefabManager.Instance.GetPrefab(castFrom);
             Attack castAttack = castPrefab != null ? castPrefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_attack : null;
             if (castAttack != null)
             {
                 // Cloned so changes made below do not alter the donor staff's own attack.
                 shared.m_attack = castAttack.Clone();
-                Plugin.Log.LogInfo($"Hen staff uses {castPrefab.name}'s cast animation '{shared.m_attack.m_attackAnimation}'.");
+                Plugin.Log.LogInfo($"{label} uses {castPrefab.name}'s cast animation '{shared.m_attack.m_attackAnimation}'.");
             }
             else
             {
-                Plugin.Log.LogWarning($"Hen staff: cast source '{Cfg.HenCastFrom.Value}' not found; keeping {baseStaff}'s cast.");
+                Plugin.Log.LogWarning($"{label}: cast source '{castFrom}' not found; keeping {baseStaff}'s cast.");
             }
 
             //Strip everything the attack would spawn or hit on its own, so the staff only casts the nova.
@@ -105,18 +124,6 @@ namespace ChaosPolymorph
                 shared.m_secondaryAttack.m_attackProjectile = null;
                 SetEnum(shared.m_secondaryAttack, "m_attackType", "None");
             }
-            try
-            {
-                // A failed model load is logged and the staff is still registered with the base
-                // staff's look.
-                HenModel.Apply(ci.ItemPrefab, shared);
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogWarning($"Ember topper failed, using the plain base staff look: {e}");
-            }
-            ItemManager.Instance.AddItem(ci);
-            Plugin.Log.LogInfo($"Registered StaffEmberHen (cloned from {baseStaff}).");
         }
 
         ///Area of effect for a given quality: base radius plus a geometric series of level bonuses, each at least

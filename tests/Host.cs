@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ChaosPolymorph.Tests
+{
+    /// <summary>Drives the game as the example does: a new world, then console lines.</summary>
+    internal static class World
+    {
+        public static void Start() => GameHost.Boot();
+
+        /// <summary>The lines printed while the given console lines ran.</summary>
+        public static List<string> Run(params string[] lines)
+        {
+            int from = GameHost.Output.Count;
+            foreach (var l in lines) GameHost.Command(l);
+            return GameHost.Output.Skip(from).ToList();
+        }
+
+        public static Player Player => global::Player.m_localPlayer;
+
+        public static List<Character> Creatures(string prefab) =>
+            GameHost.Live<Character>().Where(c => Utils.GetPrefabName(c.gameObject) == prefab && !c.IsDead()).ToList();
+
+        public static ZDO Zdo(Character c) => Access.NView(c).GetZDO();
+
+        /// <summary>Sets a setting for the test and puts it back afterwards.</summary>
+        public static IDisposable Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            entry.Value = value;
+            return new Undo(() => entry.Value = old);
+        }
+
+        sealed class Undo : IDisposable
+        {
+            readonly Action _undo;
+            public Undo(Action undo) { _undo = undo; }
+            public void Dispose() => _undo();
+        }
+
+        /// <summary>Runs the example in a folder of its own, with the given config file lines.</summary>
+        public static string Example(string[] config, string input, params string[] args)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "chaospoly-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllLines(Path.Combine(dir, "BepInEx", "config", "lynx.chaospolymorph.cfg"), config);
+            var psi = new ProcessStartInfo("dotnet")
+            {
+                WorkingDirectory = dir,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            using var p = Process.Start(psi);
+            p.StandardInput.Write(input);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            Directory.Delete(dir, true);
+            return output;
+        }
+    }
+}

@@ -60,12 +60,12 @@ public static class GameHost
         }
     }
 
-    /// <summary>Ends the current world and starts a new one, an hour of game time later.</summary>
+    /// <summary>Ends the current world and starts a new one, a hundred seconds of game time later.</summary>
     static void StartWorld()
     {
         foreach (var go in Engine.Objects.Where(g => g.transform.parent == null && !Engine.Persistent.Contains(g)).ToList())
             UnityEngine.Object.DestroyImmediate(go);
-        Time.time += 3600f;
+        Time.time += 100f;
         ZDOMan.instance = new ZDOMan();
         ZNet.instance = new ZNet();
         ZoneSystem.instance = new ZoneSystem();

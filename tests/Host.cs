@@ -30,6 +30,11 @@ namespace ChaosPolymorph.Tests
 
         public static ZDO Zdo(Character c) => Access.NView(c).GetZDO();
 
+        /// <summary>Whom the creature's AI is after.</summary>
+        public static Character Target(Character c) => c.GetBaseAI() is MonsterAI m
+            ? HarmonyLib.AccessTools.FieldRefAccess<MonsterAI, Character>("m_targetCreature")(m)
+            : HarmonyLib.AccessTools.FieldRefAccess<AnimalAI, Character>("m_target")((AnimalAI)c.GetBaseAI());
+
         /// <summary>Sets a setting for the test and puts it back afterwards.</summary>
         public static IDisposable Set<T>(ConfigEntry<T> entry, T value)
         {

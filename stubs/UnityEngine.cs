@@ -12,6 +12,14 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
+    /// <summary>Adding the component adds the required one too, when it is missing.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class RequireComponent : Attribute
+    {
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public Type m_Type0;
+    }
+
     public class Object
     {
         static int s_nextId;
@@ -107,12 +115,15 @@ namespace UnityEngine
             if (value) Engine.Wake(this);
         }
 
-        internal Component Attach(Type t)
+        internal Component Attach(Type t, bool required = true)
         {
             var c = (Component)Activator.CreateInstance(t, true);
             c.m_gameObject = this;
             m_components.Add(c);
             if (c is MonoBehaviour mb) Engine.Behaviours.Add(mb);
+            if (required)
+                foreach (RequireComponent r in t.GetCustomAttributes(typeof(RequireComponent), true))
+                    if (!m_components.Any(r.m_Type0.IsInstanceOfType)) Attach(r.m_Type0);
             return c;
         }
 
@@ -295,7 +306,7 @@ namespace UnityEngine
             foreach (var c in src.m_components)
             {
                 if (c is Transform) continue;
-                var d = go.Attach(c.GetType());
+                var d = go.Attach(c.GetType(), false);
                 map[c] = d;
                 pairs.Add((c, d));
             }

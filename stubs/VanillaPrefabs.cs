@@ -90,7 +90,7 @@ internal static class VanillaPrefabs
     {
         var ps = Child(go, "particles", Vector3.zero);
         ps.AddComponent<ParticleSystem>();
-        ps.AddComponent<ParticleSystemRenderer>().sharedMaterial = Mat(ParticleShader, name + "_mat", Color.white);
+        ps.GetComponent<ParticleSystemRenderer>().sharedMaterial = Mat(ParticleShader, name + "_mat", Color.white);
     }
 
     static GameObject Effect(string name, bool particles = true, bool sound = false, bool light = false)

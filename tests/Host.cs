@@ -30,6 +30,23 @@ namespace ChaosPolymorph.Tests
 
         public static ZDO Zdo(Character c) => Access.NView(c).GetZDO();
 
+        /// <summary>How many live objects in the scene carry this name.</summary>
+        public static int InScene(string name) =>
+            UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.Transform>().Count(t => t.gameObject.activeInHierarchy && t.name.StartsWith(name));
+
+        public static ItemDrop.ItemData Item(string prefab) =>
+            Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == prefab);
+
+        /// <summary>A creature made from another for a test, registered with the next world.</summary>
+        public static void Variant(string name, string from, Action<UnityEngine.GameObject> change)
+        {
+            var pm = Jotunn.Managers.PrefabManager.Instance;
+            if (pm.GetPrefab(name) != null) return;
+            var go = pm.CreateClonedPrefab(name, pm.GetPrefab(from));
+            go.GetComponent<CharacterDrop>().m_drops.Clear();
+            change(go);
+        }
+
         /// <summary>Whom the creature's AI is after.</summary>
         public static Character Target(Character c) => c.GetBaseAI() is MonsterAI m
             ? HarmonyLib.AccessTools.FieldRefAccess<MonsterAI, Character>("m_targetCreature")(m)

@@ -70,8 +70,12 @@ namespace ChaosPolymorph.Tests
             Arm("Greydwarf", 1, "Boar");
             Cast();
             World.Zdo(World.Creatures("Boar").Single()).Set(1234, 5f);
+            World.Run("wait 3");
+            // A second request for the form it wears (as a peer may send) only pushes the clock.
+            var boar = World.Creatures("Boar").Single();
+            Access.NView(boar).InvokeRPC(Polymorph.RPC_Polymorph, "Boar", World.Player.GetZDOID(), 5f);
             World.Run("wait 4");
-            Assert.Single(World.Creatures("Boar"));
+            Assert.Same(boar, World.Creatures("Boar").Single());
             World.Run("wait 2");
             var back = World.Creatures("Greydwarf").Single();
             var zdo = World.Zdo(back);

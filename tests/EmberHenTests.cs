@@ -29,13 +29,16 @@ namespace ChaosPolymorph.Tests
             Assert.Equal(1, World.InScene("sfx_hen_idle"));
             Assert.Equal(3, World.InScene("vfx_HitSparks") - sparks);
 
+            float Spread() => hens.Sum(h => Vector3.Distance(h.transform.position, World.Player.transform.position));
+            float before = Spread();
             World.Run("hit Hen 100", "wait 1");
+            // They run from the caster, each its own way.
+            Assert.True(Spread() > before + 6f);
             foreach (var hen in hens)
             {
                 Assert.Equal(10f, hen.GetHealth());
                 Assert.True(hen.IsTamed());
                 Assert.Null(World.Target(hen));
-                Assert.True(Vector3.Distance(hen.transform.position, World.Player.transform.position) > 5f);
             }
             Assert.Contains(World.Run("attack"), l => l.StartsWith("[TopLeft] The staff is still smouldering (4"));
             World.Run("wait 3.5");

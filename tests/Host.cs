@@ -13,6 +13,9 @@ namespace ChaosPolymorph.Tests
     /// <summary>Drives the game as the example does: a new world, then console lines.</summary>
     internal static class World
     {
+        // The plug-in is loaded before any test touches its settings.
+        static World() => GameHost.Boot();
+
         public static void Start() => GameHost.Boot();
 
         /// <summary>The lines printed while the given console lines ran.</summary>

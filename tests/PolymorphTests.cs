@@ -103,10 +103,10 @@ namespace ChaosPolymorph.Tests
         [Fact]
         public void WithoutDeathBreakingTheBodyDiesAsTheOriginal()
         {
-            var prefab = PrefabOf("Greydwarf");
             using (World.Set(Cfg.DeathBreaksPolymorph, false))
             {
                 Arm("Greydwarf", 1, "Boar");
+                var prefab = PrefabOf("Greydwarf");
                 prefab.m_defeatSetGlobalKey = "defeated_greydwarf";
                 try
                 {

@@ -59,6 +59,7 @@ namespace UnityEngine
         Vector3[] m_normals = Array.Empty<Vector3>();
         Vector2[] m_uv = Array.Empty<Vector2>();
         readonly List<int[]> m_submeshes = new List<int[]> { Array.Empty<int>() };
+        readonly Dictionary<int, MeshTopology> m_topology = new Dictionary<int, MeshTopology>();
         bool m_readable = true;
 
         public IndexFormat indexFormat { get; set; }
@@ -89,6 +90,11 @@ namespace UnityEngine
             RecalculateBounds();
         }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
+        {
+            SetTriangles(indices, submesh);
+            m_topology[submesh] = topology;
+        }
         public void SetVertices(List<Vector3> v) => m_vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => m_normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); }
@@ -181,7 +187,7 @@ namespace UnityEngine
         {
             indexStart = m_submeshes.Take(index).Sum(s => s.Length),
             indexCount = m_submeshes[index].Length,
-            topology = MeshTopology.Triangles
+            topology = m_topology.TryGetValue(index, out var t) ? t : MeshTopology.Triangles
         };
     }
 

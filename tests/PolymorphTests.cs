@@ -195,6 +195,26 @@ namespace ChaosPolymorph.Tests
         }
 
         [Fact]
+        public void TheOrbFliesAsConfiguredAndBouncesOffTheGround()
+        {
+            using (World.Set(Cfg.MaxBounces, 1))
+            using (World.Set(Cfg.Gravity, 20f))
+            using (World.Set(Cfg.BlastRadius, 6f))
+            {
+                Arm("Greydwarf", 0, "Boar");
+                World.Run("attack");
+                var orb = GameHost.Live<Projectile>().Single();
+                Assert.Equal("ChaosPolymorph_Projectile", Utils.GetPrefabName(orb.gameObject));
+                Assert.Equal((6f, true, 1, 20f), (orb.m_aoe, orb.m_bounce, orb.m_maxBounces, orb.m_gravity));
+                // It falls 1.5 m in about 0.39 s, and bounces instead of bursting.
+                World.Run("wait 0.5");
+                Assert.Same(orb, GameHost.Live<Projectile>().Single());
+                World.Run("wait 1");
+                Assert.Empty(GameHost.Live<Projectile>());
+            }
+        }
+
+        [Fact]
         public void ARefusedTargetIsSkippedWithItsReason()
         {
             using (World.Set(Cfg.Verbose, true))

@@ -122,10 +122,7 @@ namespace ChaosPolymorph.Tests
         [Fact]
         public void EmberFormsRefuseBossesFlyersWaterBabiesSummonsTheInvisibleTheBigAndTheExcluded()
         {
-            World.Variant("Boar_Test_Baby", "Boar", go => go.AddComponent<Growup>());
-            World.Variant("Boar_Test_Summon", "Boar", go => go.AddComponent<CharacterTimedDestruction>());
-            World.Variant("Boar_Test_Ghost", "Boar", go => Object.DestroyImmediate(go.GetComponentInChildren<Animator>(true)));
-            World.Start();
+            World.StartWithOddBoars();
             string Why(string form) => Eligibility.IsEmberFormEligible(form, out var why) ? null : why;
             Assert.Null(Why("Boar"));
             Assert.Equal("boss", Why("Eikthyr"));

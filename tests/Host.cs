@@ -13,8 +13,9 @@ namespace ChaosPolymorph.Tests
     /// <summary>Drives the game as the example does: a new world, then console lines.</summary>
     internal static class World
     {
-        // The plug-in is loaded before any test touches its settings.
-        static World() => GameHost.Boot();
+        // The plug-in is loaded with the tests, before any of them touches its settings.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Load() => GameHost.Boot();
 
         public static void Start() => GameHost.Boot();
 
@@ -40,12 +41,20 @@ namespace ChaosPolymorph.Tests
         public static ItemDrop.ItemData Item(string prefab) =>
             Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == prefab);
 
-        /// <summary>A creature made from another for a test, registered with the next world.</summary>
-        public static void Variant(string name, string from, Action<UnityEngine.GameObject> change)
+        /// <summary>A world that also holds a baby, a summoned and an invisible boar.</summary>
+        public static void StartWithOddBoars()
+        {
+            Variant("Boar_Test_Baby", go => go.AddComponent<Growup>());
+            Variant("Boar_Test_Summon", go => go.AddComponent<CharacterTimedDestruction>());
+            Variant("Boar_Test_Ghost", go => UnityEngine.Object.DestroyImmediate(go.GetComponentInChildren<UnityEngine.Animator>(true)));
+            Start();
+        }
+
+        static void Variant(string name, Action<UnityEngine.GameObject> change)
         {
             var pm = Jotunn.Managers.PrefabManager.Instance;
             if (pm.GetPrefab(name) != null) return;
-            var go = pm.CreateClonedPrefab(name, pm.GetPrefab(from));
+            var go = pm.CreateClonedPrefab(name, pm.GetPrefab("Boar"));
             go.GetComponent<CharacterDrop>().m_drops.Clear();
             change(go);
         }

@@ -142,10 +142,7 @@ namespace ChaosPolymorph.Tests
         [Fact]
         public void MaskFormsFollowTheirOwnSettings()
         {
-            World.Variant("Boar_Test_Baby", "Boar", go => go.AddComponent<Growup>());
-            World.Variant("Boar_Test_Summon", "Boar", go => go.AddComponent<CharacterTimedDestruction>());
-            World.Variant("Boar_Test_Ghost", "Boar", go => Object.DestroyImmediate(go.GetComponentInChildren<Animator>(true)));
-            World.Start();
+            World.StartWithOddBoars();
             string Why(string form) => Eligibility.IsMaskFormEligible(form, out var why) ? null : why;
             Assert.Null(Why("Eikthyr"));
             Assert.Null(Why("Troll"));

@@ -41,6 +41,7 @@ namespace ChaosPolymorph.Tests
             var ids = World.Creatures("Greydwarf").Select(c => World.Zdo(c).m_uid).ToList();
             var output = Cast();
             Assert.Contains("[TopLeft] 3 creatures polymorphed", output);
+            Assert.Equal(3, World.InScene("vfx_odin_despawn"));
             Assert.Empty(World.Creatures("Greydwarf"));
             var boars = World.Creatures("Boar");
             Assert.Equal(ids.OrderBy(i => i.ID), boars.Select(b => World.Zdo(b).m_uid).OrderBy(i => i.ID));
@@ -212,6 +213,34 @@ namespace ChaosPolymorph.Tests
                 World.Run("wait 1");
                 Assert.Empty(GameHost.Live<Projectile>());
             }
+        }
+
+        [Fact]
+        public void WeaponsStayWhenTheSettingSays()
+        {
+            using (World.Set(Cfg.LetThemKeepTheirWeapons, true))
+            {
+                Arm("Greydwarf", 1, "Boar");
+                Cast();
+                Assert.Equal(-1, World.Zdo(World.Creatures("Boar").Single()).GetInt(RightItem, -1));
+            }
+        }
+
+        [Fact]
+        public void TargetsExcludePlayersTheTameSummonsTheExcludedAndWaterCreatures()
+        {
+            World.StartWithOddBoars();
+            World.Run("spawn Boar", "spawn Boar_Test_Summon", "spawn Serpent");
+            string Why(Character c) => Eligibility.IsValidTarget(c, out var why) ? null : why;
+            var boar = World.Creatures("Boar").Single();
+            Assert.Null(Why(boar));
+            Assert.Equal("player", Why(World.Player));
+            Assert.Equal("timed summon", Why(World.Creatures("Boar_Test_Summon").Single()));
+            Assert.Equal("excluded in config", Why(World.Creatures("Serpent").Single()));
+            using (World.Set(Cfg.ExcludedTargets, ""))
+                Assert.Equal("water creature", Why(World.Creatures("Serpent").Single()));
+            World.Zdo(boar).Set(Keys.Tamed, true);
+            Assert.Equal("tamed", Why(boar));
         }
 
         [Fact]

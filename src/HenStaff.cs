@@ -104,7 +104,7 @@ namespace ChaosPolymorph
                 Plugin.Log.LogWarning($"{label}: cast source '{castFrom}' not found; keeping {baseStaff}'s cast.");
             }
 
-            //Strip everything the attack would spawn or hit on its own, so the staff only casts the nova.
+            //Strip everything the attack would spawn or hit on its own, so the staff only casts its own spell.
             Attack currentAttack = shared.m_attack;
             currentAttack.m_spawnOnTrigger = null;
             currentAttack.m_attackProjectile = null;

@@ -45,8 +45,8 @@ namespace ChaosPolymorph
             }
             // The longest part is the staff; its longest side is the staff's axis, and its head the
             // end farther from the mesh's own origin, as HenModel takes it.
-            float reference = meshes.Max(f => HenModel.MaxC(f.sharedMesh.bounds.size));
-            MeshFilter staff = meshes.First(f => HenModel.MaxC(f.sharedMesh.bounds.size) == reference);
+            MeshFilter staff = meshes.OrderByDescending(f => HenModel.MaxC(f.sharedMesh.bounds.size)).First();
+            float reference = HenModel.MaxC(staff.sharedMesh.bounds.size);
             Bounds sb = staff.sharedMesh.bounds;
             int a = Axis(sb.size);
             Vector3 headDir = Dir(a) * (Mathf.Abs(sb.max[a]) >= Mathf.Abs(sb.min[a]) ? 1f : -1f);
@@ -170,11 +170,11 @@ namespace ChaosPolymorph
             if (m.HasProperty("_EmissionColor"))
             {
                 // GlowStrength 0 turns the glow off.
-                Color glow = info.Emissive * (info.EmissiveStrength * Cfg.GlowStrength.Value);
-                m.SetColor("_EmissionColor", Cfg.GlowStrength.Value > 0f ? glow : Color.black);
+                Color glow = Cfg.GlowStrength.Value > 0f ? info.Emissive * (info.EmissiveStrength * Cfg.GlowStrength.Value) : Color.black;
+                m.SetColor("_EmissionColor", glow);
                 Texture2D emissive = LoadTexture(model, info.EmissiveTex);
                 if (m.HasProperty("_EmissionMap") && emissive != null) m.SetTexture("_EmissionMap", emissive);
-                if (Cfg.GlowStrength.Value > 0f && glow.r + glow.g + glow.b > 0f)
+                if (glow.r + glow.g + glow.b > 0f)
                 {
                     m.EnableKeyword("_EMISSION");
                     m.globalIlluminationFlags = MaterialGlobalIlluminationFlags.RealtimeEmissive;

@@ -150,10 +150,11 @@ public class Projectile : MonoBehaviour
         float dt = Time.fixedDeltaTime;
         m_vel += Vector3.down * (m_gravity * dt);
         Vector3 from = transform.position, to = from + m_vel * dt;
+        var characters = Character.s_characters.ToList();
         for (int s = 1; s <= 4; s++)
         {
             Vector3 p = Vector3.Lerp(from, to, s / 4f);
-            foreach (var c in Character.s_characters.ToList())
+            foreach (var c in characters)
             {
                 if (c == m_owner || c.IsDead()) continue;
                 var col = c.GetComponent<Collider>();

@@ -65,7 +65,6 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
 
     public void Set(int hash, string value) => Put(hash, value);
@@ -201,7 +200,6 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     readonly RpcTable m_table = new RpcTable();
 
-    public void Register(string name, Action<long> f) => m_table.Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => m_table.Add(name, f);
     public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_table.Add(name, f);
     public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f) => m_table.Add(name, f);
@@ -238,7 +236,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public void ResetZDO() => m_zdo = null;
 
-    public void Register(string name, Action<long> f) => m_table.Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => m_table.Add(name, f);
     public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_table.Add(name, f);
     public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f) => m_table.Add(name, f);

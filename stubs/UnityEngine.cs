@@ -176,7 +176,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
@@ -186,8 +186,6 @@ namespace UnityEngine
 
         public Transform parent => m_parent;
         public int childCount => m_children.Count;
-        public Transform GetChild(int i) => m_children[i];
-        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -741,7 +739,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float fixedDeltaTime => 0.02f;
-        public static float deltaTime => 0.02f;
     }
 
     public static class Random

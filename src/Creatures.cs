@@ -143,7 +143,8 @@ namespace ChaosPolymorph
 
         /// <summary>
         /// Height is used to cap form size. A capsule gives the exact body height, or the diameter
-        /// if that is larger, both times the prefab's Y scale.
+        /// if that is larger, both times the prefab's Y scale; another collider's world bounds
+        /// carry the scale already.
         /// </summary>
         private static float BodyHeight(GameObject go)
         {
@@ -153,7 +154,7 @@ namespace ChaosPolymorph
             Collider c = go.GetComponentInChildren<Collider>(true);
             // Without any collider, 1 m is assumed so the size check still has a number to
             // compare.
-            return c != null ? c.bounds.size.y * scale : 1f;
+            return c != null ? c.bounds.size.y : 1f;
         }
 
         // Creature that drops the given trophy; the family root wins over its variants.

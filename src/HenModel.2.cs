@@ -193,6 +193,7 @@ namespace ChaosPolymorph
                     UseCache = false
                 }, sprite =>
                 {
+                    UnityEngine.Object.Destroy(iconRoot);
                     if (sprite != null)
                     {
                         shared.m_icons = new[] { sprite };

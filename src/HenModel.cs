@@ -214,6 +214,8 @@ namespace ChaosPolymorph
                     UseCache = false
                 }, sprite =>
                 {
+                    // The model served this render only.
+                    UnityEngine.Object.Destroy(iconModel);
                     // A null result leaves the base item's icon in place, and onIcon is not
                     // called.
                     if (sprite != null)

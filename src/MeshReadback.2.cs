@@ -16,6 +16,7 @@ namespace ChaosPolymorph
             // a private copy.
             if (src.isReadable) { how = "readable"; return src; }
 
+            Mesh m = null;
             try
             {
                 int n = src.vertexCount;
@@ -59,7 +60,7 @@ namespace ChaosPolymorph
                     }
                 }
 
-                var m = new Mesh { name = src.name + "_readback" };
+                m = new Mesh { name = src.name + "_readback" };
                 // 16-bit indices address at most 65535 vertices; above 65000 the copy switches to
                 // 32-bit indices.
                 if (n > 65000) m.indexFormat = IndexFormat.UInt32;
@@ -73,7 +74,7 @@ namespace ChaosPolymorph
                     var sub = src.GetSubMesh(s);
                     // Only triangle submeshes are rebuilt; any other topology fails the whole
                     // copy.
-                    if (sub.topology != MeshTopology.Triangles) { how = "GPU read-back: non-triangle submesh"; return null; }
+                    if (sub.topology != MeshTopology.Triangles) { how = "GPU read-back: non-triangle submesh"; UnityEngine.Object.Destroy(m); return null; }
                     var t = new int[sub.indexCount];
                     for (int i = 0; i < sub.indexCount; i++)
                         t[i] = tris[sub.indexStart + i] + sub.baseVertex;
@@ -87,6 +88,7 @@ namespace ChaosPolymorph
             }
             catch (Exception e)
             {
+                if (m != null) UnityEngine.Object.Destroy(m);
                 how = "GPU read-back failed: " + e.Message;
                 return null;
             }

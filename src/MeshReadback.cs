@@ -29,6 +29,7 @@ namespace ChaosPolymorph
                 // source mesh.
                 return src;
             }
+            Mesh m = null;
             try
             {
                 // raw CPU copies of every vertex stream; uvs go through the attribute format,
@@ -83,7 +84,7 @@ namespace ChaosPolymorph
                         ib.GetData(tris);
                     }
                 }
-                var m = new Mesh { name = src.name + "_readback" };
+                m = new Mesh { name = src.name + "_readback" };
                 // The default 16-bit index format cannot address more than 65535 vertices; larger
                 // meshes switch to 32-bit indices before the vertices are assigned.
                 if (count > 65000) m.indexFormat = IndexFormat.UInt32;   // 64k vertex limit
@@ -97,6 +98,7 @@ namespace ChaosPolymorph
                     if (sm.topology != MeshTopology.Triangles)
                     {
                         how = "GPU read-back: non-triangle submesh";
+                        UnityEngine.Object.Destroy(m);
                         return null;
                     }
                     var st = new int[sm.indexCount];
@@ -114,7 +116,8 @@ namespace ChaosPolymorph
             catch (Exception e)
             {
                 // Any exception lands here and yields null, including the NotSupportedException
-                // Comp throws for an unhandled vertex format.
+                // Comp throws for an unhandled vertex format; a half-built copy is destroyed.
+                if (m != null) UnityEngine.Object.Destroy(m);
                 how = "GPU read-back failed: " + e.Message;
                 return null;
             }

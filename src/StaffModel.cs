@@ -96,15 +96,20 @@ namespace ChaosPolymorph
             }
 
             if (Cfg.RenderIcon.Value && built.Count > 0)
-                RenderManager.Instance.EnqueueRender(new RenderManager.RenderRequest(BuildIconModel(built, ma, modelHeadDir, modelHead, mb.size[ma]))
+            {
+                GameObject iconModel = BuildIconModel(built, ma, modelHeadDir, modelHead, mb.size[ma]);
+                RenderManager.Instance.EnqueueRender(new RenderManager.RenderRequest(iconModel)
                 {
                     Rotation = Quaternion.identity,
                     UseCache = false
                 }, sprite =>
                 {
-                    // A null result leaves the base item's icon in place.
+                    // The model served this render only; a null result leaves the base item's icon
+                    // in place.
+                    Object.Destroy(iconModel);
                     if (sprite != null) shared.m_icons = new[] { sprite };
                 });
+            }
 
             if (Cfg.Verbose.Value)
                 Plugin.Log.LogInfo($"Chaos staff model '{path}': {built.Count} of {model.Parts.Count} parts, {model.Materials.Count} materials; " +

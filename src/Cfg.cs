@@ -606,7 +606,7 @@ namespace ChaosPolymorph
         /// Uses the invariant culture, so "1.5" parses the same on machines whose locale uses a
         /// decimal comma.
         /// </summary>
-        private static bool TryFloat(string s, out float f)
+        internal static bool TryFloat(string s, out float f)
         {
             return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out f);
         }

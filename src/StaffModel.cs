@@ -7,7 +7,6 @@
  * look.
  */
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Jotunn.Managers;
@@ -213,7 +212,7 @@ namespace ChaosPolymorph
             var v = Vector3.zero;
             string[] parts = (s ?? "").Split(',');
             for (int i = 0; i < 3 && i < parts.Length; i++)
-                if (float.TryParse(parts[i].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) v[i] = f;
+                if (Cfg.TryFloat(parts[i].Trim(), out float f)) v[i] = f;
             return v;
         }
     }

@@ -55,7 +55,7 @@ namespace ChaosPolymorph
                 Debug($"  {hitName} -> {form} (owner {Access.NView(hit).GetZDO().GetOwner()})");
                 // The RPC goes to the target's own network view, so the client that owns the
                 // creature applies the change.
-                Access.NView(hit).InvokeRPC("ChaosPolymorph_Polymorph", form, caster.GetZDOID(), duration);
+                Access.NView(hit).InvokeRPC(Polymorph.RPC_Polymorph, form, caster.GetZDOID(), duration);
                 caught++;
             }
 

@@ -615,9 +615,6 @@ namespace ChaosPolymorph
     /// <summary>How a cast's eitr cost is worked out: a share of max eitr, or a fixed amount.</summary>
     internal enum EitrCostMode { PercentOfMax, Flat }
 
-    /// <summary>
-    /// How health carries between bodies (see the HealthModel setting). Pool comes first, since
-    /// Polymorph takes default(HealthCarryMode) for the Pool carry.
-    /// </summary>
+    /// <summary>How health carries between bodies (see the HealthModel setting).</summary>
     internal enum HealthCarryMode { Pool, Borrowed, Percent }
 }

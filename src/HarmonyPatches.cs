@@ -21,13 +21,13 @@ namespace ChaosPolymorph
             // Each name must match the one senders use, and the type parameters fix the argument
             // layout each handler receives.
             ZRoutedRpc.instance.Register<string>(
-                "ChaosPolymorph_RecordKill", KillTracker.HandleRecordKill);
+                KillTracker.RPC_RecordKill, KillTracker.HandleRecordKill);
             ZRoutedRpc.instance.Register<Vector3>(
-                "ChaosPolymorph_FX", Effects.Handle);
+                Effects.RPC_FX, Effects.Handle);
             ZRoutedRpc.instance.Register<string, Vector3, float>(
-                "ChaosPolymorph_EmberFx", HenStaff.HandleEmberFx);
+                HenStaff.RPC_EmberFx, HenStaff.HandleEmberFx);
             ZRoutedRpc.instance.Register<string, Vector3>(
-                "ChaosPolymorph_FormPuff", HenStaff.HandleFormPuff);
+                HenStaff.RPC_FormPuff, HenStaff.HandleFormPuff);
         }
     }
 
@@ -268,7 +268,7 @@ namespace ChaosPolymorph
     // dying. Runs at high priority so that it comes before other CheckDeath
     // patches; a Prefix returning false skips the rest. Only the owner acts.
     [HarmonyPatch(typeof(Character), "CheckDeath")]
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     static class Character_CheckDeath_Patch
     {
         static bool Prefix(Character __instance)

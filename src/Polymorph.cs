@@ -37,7 +37,7 @@ internal static class Polymorph
         {
             HandleRequest(c, form, caster, duration);
         });
-        nv.Register<ZDOID, float, string>("ChaosPolymorph_HenNova", (sender, caster, duration, form) =>
+        nv.Register<ZDOID, float, string>(HenStaff.RPC_HenNova, (sender, caster, duration, form) =>
         {
             HandleRequest(c, form, caster, duration, true);
         });
@@ -127,7 +127,7 @@ internal static class Polymorph
             // the hen panics away from the caster, or from where it stands
             var casterGo = ZNetScene.instance.FindInstance(caster);
             zdo.Set(Keys.PanicCenter, casterGo != null ? casterGo.transform.position : c.transform.position);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ChaosPolymorph_FormPuff", form, c.transform.position);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, HenStaff.RPC_FormPuff, form, c.transform.position);
         }
         // already wearing the new body (repeat hit)? the snapshot,
         // HP carry and equipment clearing are done. just push the clock.
@@ -162,7 +162,7 @@ internal static class Polymorph
         // the new body counts its entry health afresh
         zdo.Set(Keys.EntryHealth, -1f);
         zdo.Set(Keys.Expire, expireTicks);
-        if (Cfg.HealthMode.Value == default(HealthCarryMode))
+        if (Cfg.HealthMode.Value == HealthCarryMode.Pool)
         {
             zdo.Set(Keys.PendingMaxHealth, zdo.GetFloat(Keys.OrigMax, c.GetMaxHealth()));
             zdo.Set(Keys.PendingHealthAbs, zdo.GetFloat(Keys.OrigHealth, c.GetHealth()));

@@ -5,7 +5,7 @@ internal static class StaffRuntime
     private static float _lastCast = -9999f;
     public static bool IsStaff(ItemDrop.ItemData item)
     {
-        return item != null && item.m_shared != null && item.m_shared.m_name == "$item_staffchaospolymorph";
+        return item != null && item.m_shared != null && item.m_shared.m_name == Plugin.StaffToken;
     }
     // the stats are applied per swing, so a config change reaches
     // a staff already in the player's hands.

@@ -52,8 +52,7 @@ namespace ChaosPolymorph
             HashSet<string> pool = KillTracker.GetPool(p);
             // Sorts by tier first, then by prefab name within a tier, so the listing is stable
             // between runs.
-            foreach (string pf in System.Linq.Enumerable.ThenBy(
-                pool.OrderBy(CreatureCatalog.TierOf), x => x))
+            foreach (string pf in pool.OrderBy(CreatureCatalog.TierOf).ThenBy(x => x))
             {
                 CreatureInfo i = CreatureCatalog.Get(pf);
                 // A pooled name with no catalog entry, such as a prefab from a mod that is no
@@ -81,7 +80,7 @@ namespace ChaosPolymorph
             Commands.Print($"Max eitr {p.GetMaxEitr():0}, cast cost {StaffRuntime.EitrCost(p):0} ({Cfg.EitrMode.Value}).");
             // Shows quality levels 1 to 6 so the duration curve can be checked without crafting
             // each staff level.
-            Commands.Print("Duration by quality: " + string.Join(", ", System.Linq.Enumerable.Range(1, 6)
+            Commands.Print("Duration by quality: " + string.Join(", ", Enumerable.Range(1, 6)
                 .Select(q => $"Q{q} {Cfg.DurationForQuality(q):0.#}s")));
         }
     }

@@ -89,10 +89,9 @@ namespace ChaosPolymorph
         }
 
         /// <summary>
-        /// The cast picks the Values collection over the empty sequence; before a world loads this
-        /// yields nothing instead of throwing.
+        /// Before a world loads this yields nothing instead of throwing.
         /// </summary>
-        public static IEnumerable<CreatureInfo> All => EnsureBuilt() ? (IEnumerable<CreatureInfo>)_byName.Values : Enumerable.Empty<CreatureInfo>();
+        public static IEnumerable<CreatureInfo> All => EnsureBuilt() ? _byName.Values : Enumerable.Empty<CreatureInfo>();
 
         /// <summary>
         /// Creatures not in the catalog fall back to the configured unknown tier, so unknown shapes

@@ -109,12 +109,11 @@ public class Disguise : MonoBehaviour
 
     private void Update()
     {
-        var nv = _nv;
-        if (nv == null || !nv.IsValid())
+        if (_nv == null || !_nv.IsValid())
             return;
 
         // Everyone: the ZDO is the shared truth for which form is worn.
-        string want = nv.GetZDO().GetString(Key, "");
+        string want = _nv.GetZDO().GetString(Key, "");
         // Also runs on the first frame if the ZDO already holds a form, so a peer that joins late
         // still builds the body.
         if (want != _form)
@@ -315,7 +314,7 @@ public class Disguise : MonoBehaviour
             return;
 
         // Re-copy the viking's right-hand item whenever it changes.
-        var vis = VisEqRef(_p as Humanoid);
+        var vis = VisEqRef(_p);
         var cur = vis != null ? RightItemRef(vis) : null;
         // If the item hasn't changed, the existing copy is kept.
         if (cur == _handSrc)

@@ -81,9 +81,8 @@ namespace ChaosPolymorph
             var pick = candidates[0];
             _baseMat = pick.Value;
             _mat = new Material(pick.Value) { name = "ChaosPolymorph_EmberParticles" };
-            var col = EmberColor;
             foreach (var prop in new[] { "_Color", "_TintColor", "_BaseColor" })
-                if (_mat.HasProperty(prop)) _mat.SetColor(prop, col);
+                if (_mat.HasProperty(prop)) _mat.SetColor(prop, EmberColor);
             Plugin.Log.LogInfo($"Ember bursts use the particle material from '{pick.Key}' (shader {pick.Value.shader.name}).");
         }
 

@@ -7,6 +7,7 @@
  * caster instantiate networked sounds. HasAny reports whether a list has anything enabled to play.
  */
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 
@@ -98,8 +99,7 @@ namespace ChaosPolymorph
 
         /// <summary>Whether a list has any enabled effect with a prefab.</summary>
         public static bool HasAny(EffectList l)
-            => l?.m_effectPrefabs != null && System.Linq.Enumerable.Any(l.m_effectPrefabs,
-                                                                        d => d != null && d.m_enabled && d.m_prefab != null);
+            => l?.m_effectPrefabs != null && l.m_effectPrefabs.Any(d => d != null && d.m_enabled && d.m_prefab != null);
 
         /// <summary>Plays an effect list at a position — its sounds, particles, and world-fx prefabs.</summary>
         public static void Play(EffectList list, Vector3 pos, Quaternion rot, float scale)

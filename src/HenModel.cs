@@ -155,8 +155,7 @@ namespace ChaosPolymorph
                     // shaft each time.
                     if (!trimmedCache.TryGetValue(mesh, out Mesh trimmed))
                     {
-                        string srcInfo;
-                        Mesh readable = MeshReadback.ReadableCopy(mesh, out srcInfo);
+                        Mesh readable = MeshReadback.ReadableCopy(mesh, out string srcInfo);
                         log.AppendLine("    mesh data: " + srcInfo);
                         // Keeps the foot side of tCut, i.e. the rod without its head.
                         trimmed = readable != null ? TrimMesh(readable, a, tCut, posHead) : null;

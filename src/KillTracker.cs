@@ -7,6 +7,7 @@
  * that option is on.
  */
 using System.Collections.Generic;
+using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -31,7 +32,7 @@ namespace ChaosPolymorph
         }
 
         private static void Save(Player p, HashSet<string> set)
-            => p.m_customData[DataKey] = string.Join(",", System.Linq.Enumerable.OrderBy(set, x => x));
+            => p.m_customData[DataKey] = string.Join(",", set.OrderBy(x => x));
 
         //              ═══ write ═══
 
@@ -94,7 +95,7 @@ namespace ChaosPolymorph
         public static void CreditKill(Character dead, string creditPrefab)
         {
             // No last hit, or an attacker that is not a Player, means no one is credited.
-            var hit = Access.LastHit.Invoke(dead);
+            var hit = Access.LastHit(dead);
             if (hit == null) return;
             var killer = hit.GetAttacker() as Player;
             if (killer == null) return;

@@ -97,7 +97,7 @@ internal static class MaskStaff
         if (!Cfg.MaskEnabled.Value)
             return;
         string b = Cfg.MaskBaseStaff.Value;
-        var p = Jotunn.Managers.PrefabManager.Instance.GetPrefab(b);
+        var p = PrefabManager.Instance.GetPrefab(b);
         // The clone needs a base prefab that is an item. Otherwise a warning is logged and nothing
         // is registered.
         if (p == null || p.GetComponent<ItemDrop>() == null)

@@ -112,11 +112,9 @@ internal static class Polymorph
         }
         Caster.Debug($"owner transforming {CurrentPrefabName(c)} -> {form} for {duration}s");
         ZDO zdo = nv.GetZDO();
-        int formHash = StringExtensionMethods.GetStableHashCode(formPrefab.name);
+        int formHash = formPrefab.name.GetStableHashCode();
         // timed on the server clock, so no client ticks its own.
-        DateTime now = ZNet.instance.GetTime();
-        now = now.AddSeconds(Mathf.Max(0.5f, duration));
-        long expireTicks = now.Ticks;
+        long expireTicks = ZNet.instance.GetTime().AddSeconds(Mathf.Max(0.5f, duration)).Ticks;
         // remember the caster; a hen-nova never arms the aggro
         WriteAggro(zdo, caster, Cfg.AggroOnTransform.Value && !henNova);
         // armoring goes on before the body change, so every replica

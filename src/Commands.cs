@@ -16,7 +16,7 @@ namespace ChaosPolymorph
     {
         public static void Register()
         {
-            CommandManager.Instance.AddConsoleCommand(new KillsCommand());
+            CommandManager.Instance.AddConsoleCommand(new PoolCommand());
             CommandManager.Instance.AddConsoleCommand(new EitrCommand());
             CommandManager.Instance.AddConsoleCommand(new LearnCommand());
             CommandManager.Instance.AddConsoleCommand(new ForgetCommand());
@@ -33,7 +33,7 @@ namespace ChaosPolymorph
         }
     }
 
-    internal class KillsCommand : ConsoleCommand
+    internal class PoolCommand : ConsoleCommand
     {
         public override string Name => "chaospoly_pool";
         public override string Help => "List the shapes your Chaos Polymorph staff can use, with their biome tier.";

@@ -332,8 +332,8 @@ namespace ChaosPolymorph
             var awake = members.Where(m =>
                 m.Name.IndexOf("sleeping", StringComparison.OrdinalIgnoreCase) < 0
                 || m.Name.IndexOf("nonsleeping", StringComparison.OrdinalIgnoreCase) >= 0).ToList();
-            List<CreatureInfo> shuffled = awake.Count > 0 ? awake : members;
-            return shuffled[UnityEngine.Random.Range(0, shuffled.Count)].Name;
+            List<CreatureInfo> candidates = awake.Count > 0 ? awake : members;
+            return candidates[UnityEngine.Random.Range(0, candidates.Count)].Name;
         }
     }
 

@@ -334,12 +334,12 @@ public class Disguise : MonoBehaviour
         // Each local scale axis is the wanted world scale divided by the hand's world scale. A
         // source at world 1, shrink 0.5 and a hand at world 0.25 give local 2, so the copy shows
         // at 0.5. An axis near zero falls back to 1.
-        Vector3 src = cur.transform.lossyScale * _shrink;
-        Vector3 anc = _hand.lossyScale;
+        Vector3 wanted = cur.transform.lossyScale * _shrink;
+        Vector3 handScale = _hand.lossyScale;
         _handCopy.transform.localScale = new Vector3(
-            Mathf.Abs(anc.x) > 1e-5f ? src.x / anc.x : 1f,
-            Mathf.Abs(anc.y) > 1e-5f ? src.y / anc.y : 1f,
-            Mathf.Abs(anc.z) > 1e-5f ? src.z / anc.z : 1f);
+            Mathf.Abs(handScale.x) > 1e-5f ? wanted.x / handScale.x : 1f,
+            Mathf.Abs(handScale.y) > 1e-5f ? wanted.y / handScale.y : 1f,
+            Mathf.Abs(handScale.z) > 1e-5f ? wanted.z / handScale.z : 1f);
         foreach (var r in _handCopy.GetComponentsInChildren<Renderer>(true))
             r.forceRenderingOff = false; // the source may be hidden by HideViking; the copy must show
     }

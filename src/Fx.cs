@@ -76,20 +76,20 @@ namespace ChaosPolymorph
                 bool hasSfx = p.GetComponentInChildren<ZSFX>(true) != null
                               || p.GetComponentInChildren<AudioSource>(true) != null;
                 bool isNet = p.GetComponent<ZNetView>() != null;
-                bool unsafe_ = p.GetComponentInChildren<Aoe>(true) != null
+                bool isUnsafe = p.GetComponentInChildren<Aoe>(true) != null
                                || p.GetComponentInChildren<Ragdoll>(true) != null
                                || p.GetComponentInChildren<Character>(true) != null;
                 // The first failing check wins, in this order: disabled, no audio, unsafe, then
                 // networked on a non-caster.
                 string verdict = !e.m_enabled ? "disabled"
                                  : !hasSfx ? "not a sound"
-                                 : unsafe_ ? "unsafe"
+                                 : isUnsafe ? "unsafe"
                                  : isNet && !isCaster ? "net (caster plays)" : "PLAY";
                 report.Append(" " + p.name + "=" + verdict);
                 // A networked sound that would otherwise play is counted on every client.
                 // Non-casters therefore stop at the same list as the caster instead of moving on
                 // and playing a sound from a later list.
-                if (verdict != "PLAY") { if (isNet && hasSfx && !unsafe_ && e.m_enabled) played++; continue; }
+                if (verdict != "PLAY") { if (isNet && hasSfx && !isUnsafe && e.m_enabled) played++; continue; }
                 Object.Instantiate(p, pos, Quaternion.identity);
                 played++;
             }

@@ -181,10 +181,10 @@ namespace ChaosPolymorph
                 }
 
                 // ...and where the rod ends the ember takes over
-                Vector3 top2 = dir * cut + headDir * Cfg.HenHeightOffset.Value * span;
+                Vector3 topperPos = dir * cut + headDir * Cfg.HenHeightOffset.Value * span;
                 var anchor = new GameObject("EmberTopper");
                 anchor.transform.SetParent(f.transform, false);
-                anchor.transform.localPosition = top2;
+                anchor.transform.localPosition = topperPos;
                 // Read right to left: the topper's up is first turned onto headDir, then twisted
                 // about headDir by HenTwist degrees.
                 anchor.transform.localRotation = Quaternion.AngleAxis(Cfg.HenTwist.Value, headDir)
@@ -283,11 +283,11 @@ namespace ChaosPolymorph
             Quaternion align = Quaternion.FromToRotation(headDir, Vector3.up);
             // The topper's forward, expressed in the upright frame and flattened onto the
             // horizontal plane.
-            Vector3 climb = align * (topper.transform.localRotation * Vector3.forward);
-            climb.y = 0f;
+            Vector3 heading = align * (topper.transform.localRotation * Vector3.forward);
+            heading.y = 0f;
             // The angle turns that heading onto +x; a forward along +z gives 90°. A forward that
             // is almost vertical gives 0 rather than normalising a near-zero vector.
-            float face = climb.sqrMagnitude > 1e-6f ? Vector3.SignedAngle(climb.normalized, Vector3.right, Vector3.up) : 0f;
+            float face = heading.sqrMagnitude > 1e-6f ? Vector3.SignedAngle(heading.normalized, Vector3.right, Vector3.up) : 0f;
             // Applied right to left: upright first, then the spin about up, then the lean about z.
             frame.localRotation = Quaternion.AngleAxis(Cfg.IconLean.Value, Vector3.forward)
                                   * Quaternion.AngleAxis(face + Cfg.HenIconSpin.Value, Vector3.up) * align;
@@ -602,16 +602,16 @@ namespace ChaosPolymorph
                     if (cnt == 3) { keep.Add(KeepVertex(a)); keep.Add(KeepVertex(b)); keep.Add(KeepVertex(c)); continue; }
                     // partial: keep the kept corners, add the cut points where edges cross
                     var poly = new List<int>();
-                    int[] ix = { 0, 1, 2 };
+                    int[] corners = { a, b, c };
                     // The edges are walked a→b→c→a, emitting each kept corner and then a cut point
                     // wherever an edge crosses, which keeps the original winding. One kept corner
                     // gives a triangle; two give a quad.
                     for (int e = 0; e < 3; e++)
                     {
-                        int i = ix[e], j = ix[(e + 1) % 3];
+                        int i = corners[e], j = corners[(e + 1) % 3];
                         bool ki = kept[e], kj = kept[(e + 1) % 3];
-                        if (ki) poly.Add(KeepVertex((new[] { a, b, c })[i]));
-                        if (ki != kj) poly.Add(CutPoint((new[] { a, b, c })[i], (new[] { a, b, c })[j]));
+                        if (ki) poly.Add(KeepVertex(i));
+                        if (ki != kj) poly.Add(CutPoint(i, j));
                     }
                     // fan the (convex) polygon
                     for (int p = 1; p + 1 < poly.Count; p++) { keep.Add(poly[0]); keep.Add(poly[p]); keep.Add(poly[p + 1]); }

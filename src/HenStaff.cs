@@ -194,7 +194,7 @@ namespace ChaosPolymorph
 
             float radius = Radius(weapon != null ? weapon.m_quality : 1);
             // Duration never goes below half a second.
-            float outDuration = Mathf.Max(0.5f, Cfg.HenSeconds.Value);
+            float duration = Mathf.Max(0.5f, Cfg.HenSeconds.Value);
 
             List<Character> targets = Reach.InRange(caster.transform.position, radius);
 
@@ -214,10 +214,10 @@ namespace ChaosPolymorph
                 ZNetView tview = Access.NView(target);
                 // The form is sent to each target's view, so whoever owns that creature applies
                 // it.
-                tview.InvokeRPC(RPC_HenNova, caster.GetZDOID(), outDuration, form);
+                tview.InvokeRPC(RPC_HenNova, caster.GetZDOID(), duration, form);
                 hit++;
             }
-            Caster.Debug($"Ember nova ({form}) r={radius:0.#}m dur={outDuration}s caught {hit}");
+            Caster.Debug($"Ember nova ({form}) r={radius:0.#}m dur={duration}s caught {hit}");
 
             // Target 0 broadcasts to every peer so all clients show the cast effect.
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, RPC_EmberFx, form, caster.transform.position, radius);

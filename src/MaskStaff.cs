@@ -85,9 +85,9 @@ internal static class MaskStaff
     {
         // A missing, null or empty entry falls back to the configured default, so a fresh staff
         // disguises as that form.
-        if (item?.m_customData != null && item.m_customData.TryGetValue(ItemFormKey, out string with)
-            && !string.IsNullOrEmpty(with))
-            return with;
+        if (item?.m_customData != null && item.m_customData.TryGetValue(ItemFormKey, out string form)
+            && !string.IsNullOrEmpty(form))
+            return form;
         return Cfg.MaskDefaultForm.Value;
     }
 
@@ -96,13 +96,13 @@ internal static class MaskStaff
         // With the staff disabled, nothing is registered and SE stays null.
         if (!Cfg.MaskEnabled.Value)
             return;
-        string b = Cfg.MaskBaseStaff.Value;
-        var p = PrefabManager.Instance.GetPrefab(b);
+        string baseStaff = Cfg.MaskBaseStaff.Value;
+        var basePrefab = PrefabManager.Instance.GetPrefab(baseStaff);
         // The clone needs a base prefab that is an item. Otherwise a warning is logged and nothing
         // is registered.
-        if (p == null || p.GetComponent<ItemDrop>() == null)
+        if (basePrefab == null || basePrefab.GetComponent<ItemDrop>() == null)
         {
-            Plugin.Log.LogWarning($"Masquerade staff: base staff '{b}' not found; staff not registered.");
+            Plugin.Log.LogWarning($"Masquerade staff: base staff '{baseStaff}' not found; staff not registered.");
             return;
         }
 
@@ -126,7 +126,7 @@ internal static class MaskStaff
             MinStationLevel = Cfg.MaskStationLevel.Value,
             Requirements = Cfg.ParseRequirements(Cfg.MaskRecipe.Value),
         };
-        var item = new Jotunn.Entities.CustomItem(Prefab, b, cfg);
+        var item = new Jotunn.Entities.CustomItem(Prefab, baseStaff, cfg);
         var shared = item.ItemDrop.m_itemData.m_shared;
         // Kept at 1 or more, whatever the config says.
         shared.m_maxQuality = Mathf.Max(1, Cfg.MaskMaxQuality.Value);
@@ -135,7 +135,7 @@ internal static class MaskStaff
         shared.m_damages = default;
         shared.m_damagesPerLevel = default;
 
-        HenStaff.MakeQuietCast(shared, Cfg.MaskCastFrom.Value, b, "Masquerade staff");
+        HenStaff.MakeQuietCast(shared, Cfg.MaskCastFrom.Value, baseStaff, "Masquerade staff");
 
         // If this fails, the item keeps the cloned base staff's look and is still added below.
         try
@@ -149,7 +149,7 @@ internal static class MaskStaff
         }
 
         ItemManager.Instance.AddItem(item);
-        Plugin.Log.LogInfo($"Registered {Prefab} (cloned from {b}).");
+        Plugin.Log.LogInfo($"Registered {Prefab} (cloned from {baseStaff}).");
     }
 
     /// <summary>Seconds between eitr drain ticks: Cfg.MaskTickSeconds plus a falling per-level step for each quality above 1.</summary>

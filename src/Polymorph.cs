@@ -11,8 +11,6 @@ internal static class Polymorph
     // the targeter flag and the AI target fields go in by reflection.
     private static readonly AccessTools.FieldRef<Character, bool> CannotTarget =
         AccessTools.FieldRefAccess<Character, bool>("m_aiCannotTargetOthers");
-    private static readonly FieldInfo TargetCreatureField2 =
-        AccessTools.Field(typeof(MonsterAI), "m_targetCreature");
     private static readonly FieldInfo TargetStaticField =
         AccessTools.Field(typeof(MonsterAI), "m_targetStatic");
     // killing blows that landed while the critter held the temporary body,
@@ -74,7 +72,7 @@ internal static class Polymorph
         if (c.GetBaseAI() is MonsterAI monster)
         {
             // drop whatever it was already after
-            TargetCreatureField2?.SetValue(monster, null);
+            TargetCreatureField?.SetValue(monster, null);
             TargetStaticField?.SetValue(monster, null);
         }
     }

@@ -77,8 +77,8 @@ namespace ChaosPolymorph
                               || p.GetComponentInChildren<AudioSource>(true) != null;
                 bool isNet = p.GetComponent<ZNetView>() != null;
                 bool isUnsafe = p.GetComponentInChildren<Aoe>(true) != null
-                               || p.GetComponentInChildren<Ragdoll>(true) != null
-                               || p.GetComponentInChildren<Character>(true) != null;
+                                || p.GetComponentInChildren<Ragdoll>(true) != null
+                                || p.GetComponentInChildren<Character>(true) != null;
                 // The first failing check wins, in this order: disabled, no audio, unsafe, then
                 // networked on a non-caster.
                 string verdict = !e.m_enabled ? "disabled"
